@@ -55,7 +55,7 @@ public sealed class DictionaryTypeNamer : IRelayTypeNamer
     /// The mapping is copied, so later changes to the source have no effect. A duplicate key throws
     /// here.
     /// </summary>
-    public DictionaryTypeNamer(IEnumerable<KeyValuePair<Type, string>> names) => _names = new Dictionary<Type, string>(names);
+    public DictionaryTypeNamer(IEnumerable<KeyValuePair<Type, string>> names) => _names = names.ToDictionary(p => p.Key, p => p.Value);
 
     public string? GetTypeName(Type messageType) => _names.TryGetValue(messageType, out var name) ? name : null;
 }

@@ -232,7 +232,7 @@ public static class CliApp
         string? service = Option(args, "--service");
         if (service is not null)
         {
-            var k = Check(CheckKind.Service, "Service " + service, interval);
+            var k = Check(CheckKind.WindowsService, "Service " + service, interval);
             k.ServiceName = service.Trim();
             device.Checks.Add(k);
         }
@@ -241,7 +241,7 @@ public static class CliApp
         if (disk is not null)
         {
             if (!Probes.IsValidDrive(disk)) throw new ArgumentException("--disk needs a drive like C:");
-            var k = Check(CheckKind.Disk, "Disk " + disk.ToUpperInvariant(), interval);
+            var k = Check(CheckKind.DiskSpace, "Disk " + disk.ToUpperInvariant(), interval);
             k.Drive = disk.Trim().ToUpperInvariant();
             device.Checks.Add(k);
         }
@@ -394,7 +394,7 @@ public static class CliApp
             (w.Device, w.Check, Result: await runner.RunAsync(w.Device, w.Check, c.Now, ct)))))
         {
             if (result.Level != Level.Ok) any = true;
-            c.Out.WriteLine($"{(result.Level == Level.Ok ? "OK  " : result.Level == Level.Warning ? "WARN" : "DOWN")}  {device.DisplayName} - {check.DisplayName}: {result.Message}");
+            c.Out.WriteLine($"{(result.Level == Level.Ok ? "OK  " : result.Level == Level.Warn ? "WARN" : "DOWN")}  {device.DisplayName} - {check.DisplayName}: {result.Message}");
         }
 
         foreach (string p in problems)
@@ -427,7 +427,7 @@ public static class CliApp
         // IsStale has already returned for a null status, so status is not null from here on.
         int down = status.Checks.Count(x => x.Status == CheckStatus.Down);
         int warn = status.Checks.Count(x => x.Status == CheckStatus.Warning);
-        int ok = status.Checks.Count(x => x.Status == CheckStatus.Ok);
+        int ok = status.Checks.Count(x => x.Status == CheckStatus.Up);
         c.Out.WriteLine($"{status.Checks.Count} checks: {down} down, {warn} warning, {ok} ok. Heartbeat {DashboardHtml.Ago(c.Now - status.HeartbeatUtc)} ago, version {status.Version}.");
         // Down and warning checks are ordered by descending enum value. Which of them comes first
         // depends on how CheckStatus orders them.

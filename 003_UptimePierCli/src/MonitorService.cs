@@ -32,7 +32,7 @@ public sealed class MonitorService : ServiceBase
         AppLicense.Initialize();
         MonitorHost.EnsureDashboardKey(null);
         _cloud = new LazyRelayCloudSink(Paths.Root, () => RelayCloudSink.ReadToken(AppLicense.LicenseFilePath));
-        var env = MonitorHost.Create(AutoTicketLogging.CurrentVersion(), cloud: _cloud);
+        var env = MonitorHost.Create(AutoTicketLogging.CurrentVersion(), cloudSink: _cloud);
         _dashboard = new DashboardServer(env.LoadSettings, env.Status, env.Events);
         var dashError = _dashboard.Start();
         if (dashError is not null) Log.Warning("Dashboard: {Error}", dashError);

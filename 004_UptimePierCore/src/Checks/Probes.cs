@@ -155,7 +155,7 @@ public sealed partial class Probes : IProbes
             string sample = "";
             if (wantBody)
             {
-                await using Stream stream = await response.Content
+                using Stream stream = await response.Content
                     .ReadAsStreamAsync(cts.Token).ConfigureAwait(false);
                 var buffer = new byte[64 * 1024];
                 // ReadAtLeast (not a single Read) so the sample is a full 64 KB

@@ -60,7 +60,8 @@ public sealed class DashboardServer : IDisposable
             _ = Task.Run(() => LoopAsync(token));
             return null;
         }
-        catch (Exception e) when (e is HttpListenerException or InvalidOperationException)
+        // Under Mono a port that is already taken comes as a SocketException.
+        catch (Exception e) when (e is HttpListenerException or InvalidOperationException or System.Net.Sockets.SocketException)
         {
             _listener = null;
             // Error code 5 is the Windows access-denied code, which the network binding hits

@@ -5,11 +5,8 @@ using UptimePier.Core.Model;
 
 namespace UptimePier.Core.Monitoring;
 
-/// <summary>A state change the engine should act on (notify, log an event).</summary>
-public enum TransitionKind { None, Down, Degraded, Recovered, StillDown }
-
 /// <summary>
-/// From and To are both the previous status when Kind is None or StillDown; only Down, Degraded and
+/// From and To are both the previous status when Kind is None or StillDown; only WentDown, WentWarning and
 /// Recovered carry a real change.
 /// </summary>
 public sealed record Transition(TransitionKind Kind, CheckStatus From, CheckStatus To);
@@ -76,7 +73,7 @@ public static class StateMachine
 
         s.Status = target;
         s.SinceUtc = nowUtc;
-        return new Transition(target == CheckStatus.Down ? TransitionKind.Down : TransitionKind.Degraded, previous, target);
+        return new Transition(target == CheckStatus.Down ? TransitionKind.WentDown : TransitionKind.WentWarning, previous, target);
     }
 
     /// <summary>Whether a check is due now based on its interval and last check time.</summary>

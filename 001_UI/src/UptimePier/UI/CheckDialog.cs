@@ -36,8 +36,8 @@ sealed partial class CheckDialog : Form
         // are clamped first; an interval of 5 shows as 10 and is saved as 10.
         _interval.Value = Math.Clamp(d.IntervalSeconds, 10, 86400);
         _fails.Value = Math.Clamp(d.FailuresBeforeDown, 1, 10);
-        // A severity below Warning is shown as Warning, and saving stores the shown one.
-        _severity.SelectedItem = (d.Severity < Severity.Warning ? Severity.Warning : d.Severity).ToString();
+        // A severity below Low is shown as Low, and saving stores the shown one.
+        _severity.SelectedItem = (d.Severity < Severity.Low ? Severity.Low : d.Severity).ToString();
         _port.Value = Math.Clamp(d.Port, 0, 65535);
         _url.Text = d.Url;
         _expect.Text = d.ExpectText;
@@ -65,14 +65,14 @@ sealed partial class CheckDialog : Form
     void Enable()
     {
         CheckKind k = Kind;
-        _port.Enabled = k is CheckKind.TcpPort or CheckKind.TlsCertificate or CheckKind.Snmp;
+        _port.Enabled = k is CheckKind.Tcp or CheckKind.Certificate or CheckKind.Snmp;
         _url.Enabled = _expect.Enabled = k == CheckKind.Http;
-        _service.Enabled = k == CheckKind.Service;
-        _drive.Enabled = _warnFree.Enabled = _failFree.Enabled = k == CheckKind.Disk;
-        _warnDays.Enabled = k == CheckKind.TlsCertificate;
+        _service.Enabled = k == CheckKind.WindowsService;
+        _drive.Enabled = _warnFree.Enabled = _failFree.Enabled = k == CheckKind.DiskSpace;
+        _warnDays.Enabled = k == CheckKind.Certificate;
         _oid.Enabled = _community.Enabled = _min.Enabled = _max.Enabled = k == CheckKind.Snmp;
         // Defaults replace only a port of 0, so a port already entered survives switching kinds.
-        if (k == CheckKind.TlsCertificate && _port.Value == 0) _port.Value = 443;
+        if (k == CheckKind.Certificate && _port.Value == 0) _port.Value = 443;
         if (k == CheckKind.Snmp && _port.Value == 0) _port.Value = 161;
     }
 
@@ -121,12 +121,12 @@ sealed partial class CheckDialog : Form
         // Kinds without a case, such as Ping, pass with no checks.
         switch (k)
         {
-            case CheckKind.TcpPort:
+            case CheckKind.Tcp:
                 // The port control allows 0, which these kinds must not use.
                 if (port is < 1 or > 65535)
                     return "Enter the port number (1-65535).";
                 break;
-            case CheckKind.TlsCertificate:
+            case CheckKind.Certificate:
                 if (port is < 1 or > 65535)
                     return "Enter the port number, usually 443.";
                 break;
@@ -135,11 +135,11 @@ sealed partial class CheckDialog : Form
                     || uri.Scheme is not ("http" or "https"))
                     return "The web address must start with http:// or https://.";
                 break;
-            case CheckKind.Service:
+            case CheckKind.WindowsService:
                 if (string.IsNullOrWhiteSpace(service))
                     return "Enter the service name (the short name, like Spooler).";
                 break;
-            case CheckKind.Disk:
+            case CheckKind.DiskSpace:
                 if (!Probes.IsValidDrive(drive))
                     return "Enter the drive as a letter and a colon, like C:.";
                 break;

@@ -257,8 +257,8 @@ internal sealed class MainForm : Form
         Func<AppSettings?> tryLoad = _demo ? () => _demoSettings : () => SettingsStore.TryLoad();
         var env = MonitorHost.Create(AppInfo.Version, root,
             probes: _demo ? new DemoProbes() : null,
-            popup: a => BeginInvoke(() => _tray.ShowBalloonTip(8000, a.Title, a.Body,
-                a.Severity >= AlertSeverity.Warning ? ToolTipIcon.Error : ToolTipIcon.Info)));
+            tray: a => BeginInvoke(() => _tray.ShowBalloonTip(8000, a.Title, a.Body,
+                a.Severity >= Severity.Low ? ToolTipIcon.Error : ToolTipIcon.Info)));
         // What is monitored is what is on the screen: the dashboard and Refresh read the
         // same store the cycle writes, not the installed service's.
         _statusStore = _demo ? new StatusStore(Path.Combine(root, "demo-status.json")) : env.Status;
@@ -349,8 +349,8 @@ internal sealed class MainForm : Form
             // results in the order the checks were listed, so the lines follow the device order.
             foreach (var (d, c, r) in await Task.WhenAll(all.SelectMany(d => d.Checks.Where(k => k.Enabled)
                                                                             .Select(k => (Device: d, Check: k))).ToList()
-                       .Select(async w => (w.Device, w.Check, Result: await runner.RunAsync(w.Device, w.Check, DateTime.UtcNow)))))
-                lines.Add($"{(r.Level == Level.Ok ? "OK  " : r.Level == Level.Warning ? "WARN" : "DOWN")}  {d.DisplayName} - {c.DisplayName}: {r.Message}");
+                       .Select(async w => (w.Device, w.Check, Result: await runner.RunAsync(w.Device, w.Check, DateTime.UtcNow, CancellationToken.None)))))
+                lines.Add($"{(r.Level == Level.Ok ? "OK  " : r.Level == Level.Warn ? "WARN" : "DOWN")}  {d.DisplayName} - {c.DisplayName}: {r.Message}");
             lines.AddRange(problems);
             // At most 60 lines are shown so the message box stays on screen. With 75 results, 60
             // are shown and then "...".
@@ -554,7 +554,7 @@ internal sealed class MainForm : Form
         a.Smtp.UseSsl = _smtpSsl.Checked;
         a.Smtp.User = _smtpUser.Text.Trim();
         a.Smtp.From = _smtpFrom.Text.Trim();
-        a.Smtp.To = _smtpTo.Text.Split([',', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        a.Smtp.To = _smtpTo.Text.Split([',', ';']).Select(t => t.Trim()).Where(t => t.Length > 0).ToList();
         a.RuleDown = _ruleDown.Checked;
         a.RuleWarning = _ruleWarn.Checked;
         a.RuleRecovered = _ruleUp.Checked;
@@ -786,7 +786,7 @@ internal sealed class MainForm : Form
                 {
                     CheckStatus.Down => Color.Firebrick,
                     CheckStatus.Warning => Color.DarkOrange,
-                    CheckStatus.Ok => Color.SeaGreen,
+                    CheckStatus.Up => Color.SeaGreen,
                     _ => SystemColors.GrayText,
                 };
                 _checks.Items.Add(item);
@@ -795,7 +795,7 @@ internal sealed class MainForm : Form
 
             _summary.Text = stale
                 ? "Monitoring: stopped"
-                : $"{states.Count(c => c.Status == CheckStatus.Down)} down, {states.Count(c => c.Status == CheckStatus.Warning)} warning, {states.Count(c => c.Status == CheckStatus.Ok)} ok"
+                : $"{states.Count(c => c.Status == CheckStatus.Down)} down, {states.Count(c => c.Status == CheckStatus.Warning)} warning, {states.Count(c => c.Status == CheckStatus.Up)} ok"
                   + (_hostCts is not null ? " (monitoring in this window)" : service ? " (Windows service)" : "");
 
             // The History tab shows the 300 newest of the loaded events.
@@ -882,7 +882,7 @@ internal sealed class MainForm : Form
             message.LinkClicked += (_, e) => OpenUrl(e.Link?.LinkData as string);
             row.Controls.Add(message);
 
-            if (notice.Kind == UpdateNoticeKind.UpdateAvailable)
+            if (notice.Kind == UpdateNoticeKind.NewVersion)
             {
                 if (notice.ReleaseNotesUrl is { } releaseNotes)
                     Action(row, "Release notes", () => OpenUrl(releaseNotes));

@@ -1,0 +1,13 @@
+// Stand-in for the SOLMEVIO licensing server. It answers in-process (nothing goes over the
+// network) and refuses every request: trials, activations and the confirmation of a license
+// file. No key, file, date or setting gets a different answer.
+namespace SOLMEVIO.Tools.LicensingClient;
+
+internal static class LicenseServer
+{
+    /// <summary>The server's answer; <see cref="License"/> is the license it issues or confirms.</summary>
+    internal sealed record Reply(bool Ok, string Message, string? License = null);
+
+    internal static Reply Handle(string request, string product) =>
+        new(false, $"The licensing server refused the {request}: it issues and confirms no licenses for {product}.");
+}
