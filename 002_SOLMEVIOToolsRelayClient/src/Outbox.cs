@@ -108,8 +108,9 @@ internal sealed class Outbox : IDisposable
                     }
                 }
             }
-            catch (SqliteException)
+            catch (Exception e) when (e is SqliteException or InvalidOperationException)
             {
+                // InvalidOperationException: the connection was closed by a stop under way.
                 return AddResult.Failed;
             }
         }

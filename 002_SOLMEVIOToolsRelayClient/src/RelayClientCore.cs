@@ -396,7 +396,7 @@ public sealed class RelayClient : IRelayPublisher, IRelayStatusSource
         if (response.IsSuccessStatusCode)
         {
             var rejected = new Dictionary<string, string>();
-            if (answer is { } doc && doc.RootElement.TryGetProperty("rejected", out var list) && list.ValueKind == JsonValueKind.Array)
+            if (Array(answer, "rejected") is { } list)
             {
                 foreach (var r in list.EnumerateArray())
                 {
@@ -406,12 +406,13 @@ public sealed class RelayClient : IRelayPublisher, IRelayStatusSource
                     }
                 }
             }
-            outbox.Remove(batch.Where(i => !rejected.ContainsKey(i.Id)));
+            var delivered = batch.Where(i => !rejected.ContainsKey(i.Id)).ToList();
+            outbox.Remove(delivered);
             foreach (var item in batch.Where(i => rejected.ContainsKey(i.Id)))
             {
                 outbox.Remove([item], rejected[item.Id]);
             }
-            Interlocked.Add(ref _sent, batch.Count - rejected.Count);
+            Interlocked.Add(ref _sent, delivered.Count);
             Succeeded();
             _batchCap = Math.Min(_options.MaxBatchItems, _batchCap * 2);
             return (TimeSpan.Zero, false);
@@ -488,7 +489,7 @@ public sealed class RelayClient : IRelayPublisher, IRelayStatusSource
         }
         var acks = new List<string>();
         var count = 0;
-        if (answer is { } doc && doc.RootElement.TryGetProperty("messages", out var messages) && messages.ValueKind == JsonValueKind.Array)
+        if (Array(answer, "messages") is { } messages)
         {
             foreach (var m in messages.EnumerateArray())
             {
@@ -600,6 +601,9 @@ public sealed class RelayClient : IRelayPublisher, IRelayStatusSource
         }
         return token!.Trim();
     }
+
+    private static JsonElement? Array(JsonDocument? doc, string name) =>
+        doc?.RootElement is { ValueKind: JsonValueKind.Object } root && root.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Array ? v : null;
 
     private static string? Text(JsonElement e, string name) =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;

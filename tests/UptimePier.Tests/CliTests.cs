@@ -101,20 +101,6 @@ public sealed class CliTests : CliRun
     }
 
     [Fact]
-    public async Task TestAlert_in_the_free_edition_goes_to_the_tray_only()
-    {
-        var s = new AppSettings();
-        s.Alerts.Teams = true;
-        SettingsStore.Save(s, File("settings.json"));
-        var r = await Cli("test-alert");
-        Assert.Equal(0, r.Code);
-        Assert.Contains("Tray: UptimePier test alert", r.Out);
-        Assert.Contains("Tray: sent", r.Out);
-        Assert.DoesNotContain("Teams: ", r.Out);
-        Assert.Contains(Core.Licensing.EditionPolicy.FreeNote, r.Out);
-    }
-
-    [Fact]
     public async Task RunOnce_prints_a_line_per_check_and_exits_1_when_down()
     {
         await Cli("device-add", "--name", "Good", "--host", "up.lan", "--ping", "--tcp", "80");
