@@ -46,6 +46,8 @@ public sealed class RelayCloudSink : ICloudSink
     {
         var options = new RelayClientOptions
         {
+            // UPTIMEPIER_RELAY_URL points runs at the relay stand-in, like UPTIMEPIER_DATA moves the data.
+            BaseUrl = Environment.GetEnvironmentVariable("UPTIMEPIER_RELAY_URL") is { Length: > 0 } relay ? relay : RelayClientOptions.DefaultBaseUrl,
             // One relay.db outbox per install.
             OutboxPath = Path.Combine(dataRoot, "Relay", "relay.db"),
             TokenProvider = _ => Task.FromResult(token()),
