@@ -14,24 +14,8 @@ static class AutoTicket
     public static void Run(int port, string dataDir)
     {
         Directory.CreateDirectory(dataDir);
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        StandIn.Serve("AutoTicket", port, ctx => Handle(ctx, dataDir));
         Console.WriteLine($"AutoTicket stand-in on http://127.0.0.1:{port}/, reports kept in {Path.GetFullPath(dataDir)}");
-        new Thread(() =>
-        {
-            while (true)
-            {
-                var ctx = listener.GetContext();
-                try { Handle(ctx, dataDir); }
-                catch (Exception ex)
-                {
-                    Console.Error.WriteLine("AutoTicket: " + ex.Message);
-                    ctx.Response.StatusCode = 500;
-                }
-                finally { ctx.Response.Close(); }
-            }
-        }) { IsBackground = true }.Start();
     }
 
     private static void Handle(HttpListenerContext ctx, string dataDir)

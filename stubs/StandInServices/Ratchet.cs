@@ -20,25 +20,9 @@ static class Ratchet
         Directory.CreateDirectory(dataDir);
         string versions = Path.Combine(dataDir, "versions.json");
         if (!File.Exists(versions)) File.WriteAllText(versions, VersionsHelp);
-        var listener = new HttpListener();
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
+        // A versions.json that does not parse is the person's to fix: the client sees a 500.
+        StandIn.Serve("Ratchet", port, ctx => Handle(ctx, dataDir));
         Console.WriteLine($"Ratchet stand-in on http://127.0.0.1:{port}/, answering from {Path.GetFullPath(versions)}");
-        new Thread(() =>
-        {
-            while (true)
-            {
-                var ctx = listener.GetContext();
-                try { Handle(ctx, dataDir); }
-                catch (Exception ex)
-                {
-                    // A versions.json that does not parse is the person's to fix: the client sees a 500.
-                    Console.Error.WriteLine("Ratchet: " + ex.Message);
-                    ctx.Response.StatusCode = 500;
-                }
-                finally { ctx.Response.Close(); }
-            }
-        }) { IsBackground = true }.Start();
     }
 
     private static void Handle(HttpListenerContext ctx, string dataDir)
