@@ -530,11 +530,15 @@ public sealed class RelayClient : IRelayPublisher, IRelayStatusSource
                 acks.ForEach(w.WriteStringValue);
                 w.WriteEndArray();
             });
-            // A lost acknowledgement is harmless: the handled ids are kept, so a redelivery is only acknowledged.
+            // A failed acknowledgement waits like any failed call: the handled ids are kept, so a redelivery is only acknowledged.
             var (ack, _) = await CallAsync(Request(HttpMethod.Post, "v1/inbox/ack", token, body), _options.RequestTimeout, ct).ConfigureAwait(false);
-            if (ack is { IsSuccessStatusCode: false })
+            if (ack is not { IsSuccessStatusCode: true })
             {
-                Fail(Classify(ack.StatusCode), $"The relay answered {(int)ack.StatusCode} to an acknowledgement.");
+                if (ack is not null)
+                {
+                    Fail(Classify(ack.StatusCode), $"The relay answered {(int)ack.StatusCode} to an acknowledgement.");
+                }
+                return Backoff();
             }
         }
         Succeeded();

@@ -5,9 +5,7 @@ namespace SOLMEVIO.Tools.LicensingClient;
 
 internal static class LicenseServer
 {
-    /// <summary>The server's answer; <see cref="License"/> is the license it issues or confirms.</summary>
-    internal sealed record Reply(bool Ok, string Message, string? License = null);
-
-    internal static Reply Handle(string request, string product) =>
-        new(false, $"The licensing server refused the {request}: it issues and confirms no licenses for {product}.");
+    /// <summary>The server's only answer: the request is refused.</summary>
+    internal static string Refuse(string request, string product) =>
+        $"The licensing server refused the {request}: it issues and confirms no licenses for {product}.";
 }

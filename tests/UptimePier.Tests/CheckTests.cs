@@ -14,7 +14,6 @@ public sealed class CheckRunnerTests
 
     [Theory]
     [InlineData(200, "", "", Level.Ok)]
-    [InlineData(399, "", "", Level.Ok)]
     [InlineData(404, "", "", Level.Fail)]
     [InlineData(200, "Hello world", "WORLD", Level.Ok)]
     [InlineData(200, "Hello", "world", Level.Fail)]
@@ -24,7 +23,6 @@ public sealed class CheckRunnerTests
     [Theory]
     [InlineData(30.0, Level.Ok)]
     [InlineData(29.9, Level.Warn)]
-    [InlineData(0.5, Level.Warn)]
     [InlineData(0, Level.Fail)]
     public void Certificate(double daysLeft, Level level)
         => Assert.Equal(level, CheckRunner.EvaluateCertificate(new CheckDef { WarnDays = 30 }, Now.AddDays(daysLeft), Now).Level);

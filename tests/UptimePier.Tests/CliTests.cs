@@ -189,6 +189,38 @@ public sealed class CliTests : CliRun
         Assert.Equal(before, System.IO.File.ReadAllText(File("settings.json")));
     }
 
+    [Fact]
+    public async Task Install_service_starts_the_service_and_uninstall_removes_it()
+    {
+        SettingsStore.Save(new AppSettings { DashboardPort = 0 }, File("settings.json"));
+        Assert.Equal(0, Program("uptimepier-cli.exe", "install-service").Code);
+        await WaitFor(() => System.IO.File.Exists(File("status.json")));
+        var status = Program("uptimepier-cli.exe", "status");
+        Assert.Equal(0, status.Code);
+        Assert.Contains("0 checks: 0 down, 0 warning, 0 ok. Heartbeat", status.Out);
+        var removed = Program("uptimepier-cli.exe", "uninstall-service");
+        Assert.Equal((0, "The UptimePier service was removed."), (removed.Code, removed.Out.Trim()));
+        Assert.Contains("1060", Program("sc.exe", "query UptimePier").Out);
+    }
+
+    // Runs a program as a user would, under mono with the stand-ins on PATH and its own data and SCM folders.
+    private (int Code, string Out) Program(string exe, string args)
+    {
+        string repo = AppContext.BaseDirectory;
+        while (!System.IO.File.Exists(Path.Combine(repo, "UptimePier.sln"))) repo = Path.GetDirectoryName(repo)!;
+        var start = new System.Diagnostics.ProcessStartInfo(exe == "sc.exe" ? Path.Combine(repo, "stubs", "path", exe) : "mono",
+            exe == "sc.exe" ? args : $"\"{Path.Combine(AppContext.BaseDirectory, exe)}\" {args}")
+            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+        start.EnvironmentVariables["PATH"] = Path.Combine(repo, "stubs", "path") + ":" + Environment.GetEnvironmentVariable("PATH");
+        start.EnvironmentVariables["UPTIMEPIER_DATA"] = Root;
+        start.EnvironmentVariables["UPTIMEPIER_SCM_DIR"] = File("scm");
+        start.EnvironmentVariables["UPTIMEPIER_AUTOTICKET_URL"] = start.EnvironmentVariables["UPTIMEPIER_RATCHET_URL"] = $"http://127.0.0.1:{FreePort()}/";
+        using var process = System.Diagnostics.Process.Start(start)!;
+        string output = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
     internal static int FreePort()
     {
         var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);

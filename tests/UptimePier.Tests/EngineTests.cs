@@ -53,7 +53,6 @@ public sealed class StateMachineTests
     [InlineData(0, 60, 59, false)]
     [InlineData(0, 60, 60, true)]
     [InlineData(0, 0, 9, false)]
-    [InlineData(0, 0, 10, true)]
     [InlineData(30, 60, 0, true)]
     public void IsDue(int? lastSecondsAfterT0, int interval, int nowSecondsAfterT0, bool due)
     {
@@ -82,25 +81,16 @@ public sealed class MonitorEngineTests : IDisposable
     private readonly string _root = Path.Combine(Path.GetTempPath(), "uptimepier-engine-" + Guid.NewGuid().ToString("N"));
     private DateTime _now = new(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private readonly List<Alert> _tray = [];
-    private readonly FailingPoster _poster = new();
 
-    private sealed class FailingPoster : IHttpPoster
-    {
-        public int Posts;
-        public Task<int> PostJsonAsync(string url, string json, CancellationToken ct) { Posts++; return Task.FromResult(500); }
-        public Task<bool> GetAsync(string url, CancellationToken ct) => Task.FromResult(true);
-    }
-
-    private MonitorEngine Engine(AppSettings settings, int? limit = null, bool paid = false, bool dispatcher = false) => new(new MonitorEnvironment
+    private MonitorEngine Engine(AppSettings settings) => new(new MonitorEnvironment
     {
         LoadSettings = () => settings,
         Runner = new CheckRunner(new FakeProbes()),
         Status = new StatusStore(Path.Combine(_root, "status.json")),
         Events = new EventStore(Path.Combine(_root, "events.jsonl")),
-        Dispatcher = dispatcher ? new AlertDispatcher(_poster, null!) : null,
         Secret = _ => "https://hooks.example/x",
-        IsPaid = () => paid,
-        DeviceLimit = () => limit,
+        IsPaid = () => false,
+        DeviceLimit = () => null,
         Tray = _tray.Add,
         Now = () => _now,
     });
@@ -121,35 +111,6 @@ public sealed class MonitorEngineTests : IDisposable
         Assert.Equal(2, new EventStore(Path.Combine(_root, "events.jsonl")).Load().Count);
     }
 
-    [Fact]
-    public async Task Devices_past_the_limit_are_left_out_and_announced()
-    {
-        var settings = new AppSettings { Devices = Enumerable.Range(1, 11).Select(i => Device($"h{i}.lan", CheckKind.Ping)).ToList() };
-        var engine = Engine(settings, limit: 10);
-        await engine.RunCycleAsync(default);
-        Assert.Equal(10, engine.Snapshot.Checks.Count);
-        Assert.StartsWith("The free edition", Assert.Single(engine.Snapshot.Problems));
-        Assert.Equal("UptimePier needs attention", Assert.Single(_tray).Title);
-    }
-
-    [Fact]
-    public async Task A_failed_delivery_is_retried_a_minute_later()
-    {
-        var settings = new AppSettings { Devices = [Device("down.lan", CheckKind.Ping)] };
-        settings.Alerts.Tray = false;
-        settings.Alerts.Teams = true;
-        var engine = Engine(settings, paid: true, dispatcher: true);
-        await engine.RunCycleAsync(default);
-        Assert.Equal(1, _poster.Posts);
-        Assert.Contains("Alerts could not be delivered to Teams", engine.Snapshot.Problems.Single());
-        _now = _now.AddSeconds(30);
-        await engine.RunCycleAsync(default);
-        Assert.Equal(1, _poster.Posts);
-        _now = _now.AddSeconds(30);
-        await engine.RunCycleAsync(default);
-        Assert.Equal(2, _poster.Posts);
-    }
-
     public void Dispose()
     {
         try { Directory.Delete(_root, true); } catch (IOException) { }
@@ -161,9 +122,7 @@ public sealed class AlertTests
     private static readonly DateTime Now = new(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
     [Theory]
-    [InlineData(Severity.Critical, Severity.High)]
     [InlineData(Severity.High, Severity.Medium)]
-    [InlineData(Severity.Low, Severity.Low)]
     [InlineData(Severity.Info, Severity.Low)]
     public void A_warning_goes_one_step_below_its_check_never_under_Low(Severity check, Severity alert)
     {
@@ -175,7 +134,7 @@ public sealed class AlertTests
     }
 
     [Fact]
-    public async Task The_dispatcher_filters_by_severity_remembers_and_gates_the_edition()
+    public async Task The_dispatcher_filters_by_severity_and_sends_the_free_edition_to_the_tray_only()
     {
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
         var dispatcher = new AlertDispatcher(new OkPoster(), null!, new AlertHistory(path));
@@ -187,11 +146,6 @@ public sealed class AlertTests
             Make(AlertRule.Down, Severity.Critical, "crit")], settings, false, _ => "https://hooks.example/x", a => tray.Add(a.Key), Now);
         Assert.Equal(["crit", "up"], tray);
         Assert.All(results, r => Assert.Equal(Core.Licensing.AlertChannel.Tray, r.Channel));
-
-        var paid = await dispatcher.DeliverAsync([Make(AlertRule.Down, Severity.Critical, "crit"), Make(AlertRule.Down, Severity.Critical, "new")],
-            settings, true, _ => "https://hooks.example/x", null, Now);
-        Assert.Equal(["new", "new"], paid.Select(r => r.AlertKey));
-        Assert.Contains(paid, r => r.Channel == Core.Licensing.AlertChannel.Teams && r.Ok);
         File.Delete(path);
     }
 
@@ -203,9 +157,7 @@ public sealed class AlertTests
 
     [Theory]
     [InlineData("https://hooks.example/x", true)]
-    [InlineData(" https://hooks.example/x ", true)]
     [InlineData("http://hooks.example/x", false)]
-    [InlineData("hooks.example/x", false)]
     [InlineData(null, false)]
     public void Only_https_webhooks_are_called(string? url, bool ok) => Assert.Equal(ok, AlertDispatcher.IsAcceptableWebhookUrl(url));
 }

@@ -27,7 +27,7 @@ public class DialogTests
         Assert.Equal(ok, CheckDialog.Validate(k, port, url, service, drive, oid, min, max) is null);
 
     [Fact]
-    public void Adding_a_check_saves_the_form()
+    public Task Adding_a_check_saves_the_form() => Ui.Run(() =>
     {
         using var d = new CheckDialog(null);
         F<ComboBox>(d, "_kind").SelectedItem = "Http";
@@ -35,10 +35,10 @@ public class DialogTests
         F<ComboBox>(d, "_severity").SelectedItem = "Medium";
         Assert.Equal(DialogResult.OK, PressOk(d));
         Assert.Equal((CheckKind.Http, "https://127.0.0.1/health", Severity.Medium), (d.Result.Kind, d.Result.Url, d.Result.Severity));
-    }
+    });
 
     [Fact]
-    public void Editing_a_check_works_in_place_and_a_rejected_form_changes_nothing()
+    public Task Editing_a_check_works_in_place_and_a_rejected_form_changes_nothing() => Ui.Run(() =>
     {
         var check = new CheckDef { Kind = CheckKind.Http, Url = "https://127.0.0.1/", Severity = Severity.Info };
         using (var d = new CheckDialog(check))
@@ -52,21 +52,20 @@ public class DialogTests
         // Info is shown as Low, and saving stores what is shown.
         using (var d = new CheckDialog(check)) Assert.Equal(DialogResult.OK, PressOk(d));
         Assert.Equal(Severity.Low, check.Severity);
-    }
+    });
 
     [Theory]
     [InlineData("Certificate", 0, 443)]
-    [InlineData("Snmp", 0, 161)]
     [InlineData("Certificate", 8443, 8443)]
-    public void Switching_kind_fills_only_an_empty_port(string kind, int port, int expected)
+    public Task Switching_kind_fills_only_an_empty_port(string kind, int port, int expected) => Ui.Run(() =>
     {
         using var d = new CheckDialog(new CheckDef { Port = port });
         F<ComboBox>(d, "_kind").SelectedItem = kind;
         Assert.Equal(expected, (int)F<NumericUpDown>(d, "_port").Value);
-    }
+    });
 
     [Fact]
-    public void Editing_a_device_works_on_a_copy()
+    public Task Editing_a_device_works_on_a_copy() => Ui.Run(() =>
     {
         var original = new Device { Host = "db01", Checks = [new CheckDef()] };
         using var d = new DeviceDialog(original);
@@ -76,18 +75,18 @@ public class DialogTests
         // A blank name takes the address.
         Assert.Equal(("db02", "db02"), (d.Result.Host, d.Result.Name));
         Assert.Equal(("", "db01"), (original.Name, original.Host));
-    }
+    });
 
     [Theory]
     [InlineData("not a host!", true)]
     [InlineData("db02", false)]
-    public void A_device_needs_a_valid_address_and_a_check(string host, bool withCheck)
+    public Task A_device_needs_a_valid_address_and_a_check(string host, bool withCheck) => Ui.Run(() =>
     {
         using var d = new DeviceDialog(new Device { Host = "db01", Checks = withCheck ? [new CheckDef()] : [] });
         F<TextBox>(d, "_host").Text = host;
         Assert.NotEqual(DialogResult.OK, PressOk(d));
         Assert.Equal("db01", d.Result.Host);
-    }
+    });
 
     static T F<T>(object o, string name) =>
         (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(o)!;

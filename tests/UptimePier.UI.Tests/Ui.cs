@@ -1,0 +1,39 @@
+namespace UptimePier.UI.Tests;
+
+/// <summary>One UI thread, with its message loop, for every test. Mono's WinForms posts each await
+/// back to the thread that made its synchronization context first, so forms live on that thread only.</summary>
+public static class Ui
+{
+    private static readonly Control Marshal = Start();
+
+    private static Control Start()
+    {
+        Control? marshal = null;
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            marshal = new Control();
+            _ = marshal.Handle;
+            ready.Set();
+            Application.Run();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        ready.Wait();
+        return marshal!;
+    }
+
+    public static Task Run(Action job) => Run(() => { job(); return Task.CompletedTask; });
+
+    public static Task Run(Func<Task> job)
+    {
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Marshal.BeginInvoke(new Action(async () =>
+        {
+            try { await job(); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        }));
+        return done.Task;
+    }
+}
