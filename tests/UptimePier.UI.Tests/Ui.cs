@@ -9,19 +9,25 @@ public static class Ui
     private static Control Start()
     {
         Control? marshal = null;
+        Exception? failed = null;
         using var ready = new ManualResetEventSlim();
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            marshal = new Control();
-            _ = marshal.Handle;
+            // A thread's exception would end it silently under the test host, leaving every test waiting.
+            try
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                marshal = new Control();
+                _ = marshal.Handle;
+            }
+            catch (Exception e) { failed = e; }
             ready.Set();
-            Application.Run();
+            if (failed is null) Application.Run();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         ready.Wait();
-        return marshal!;
+        return marshal ?? throw new InvalidOperationException($"The UI thread could not start on DISPLAY={Environment.GetEnvironmentVariable("DISPLAY")}.", failed);
     }
 
     public static Task Run(Action job) => Run(() => { job(); return Task.CompletedTask; });
