@@ -13,8 +13,8 @@ using Xunit;
 
 namespace UptimePier.UI.Tests;
 
-/// <summary>The window's jobs through MainForm as Program creates it, each on its own UI thread and data folder.</summary>
-public sealed class MainFormTests
+/// <summary>The window's jobs through MainForm as Program creates it, each with its own data folder, on the one UI thread.</summary>
+public sealed class MainFormTests : IDisposable
 {
     // A port that is open on 127.0.0.1, for the device every test's settings hold.
     private static readonly TcpListener Open = Listening();
@@ -33,6 +33,11 @@ public sealed class MainFormTests
             DashboardPort = 0,
             Devices = [new Device { Name = "Local", Host = "127.0.0.1", Checks = [new CheckDef { Kind = CheckKind.Tcp, Name = "Port", Port = _port, FailuresBeforeDown = 1 }] }],
         });
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, true); } catch (IOException) { }
     }
 
     [Fact]

@@ -6,8 +6,14 @@ public static class Ui
 {
     private static readonly Control Marshal = Start();
 
+    [System.Runtime.InteropServices.DllImport("libX11.so.6")]
+    private static extern IntPtr XOpenDisplay(IntPtr name);
+
     private static Control Start()
     {
+        // Xvfb resets, refusing connections for a moment, each time its last client leaves. A connection
+        // held for the whole run keeps it from resetting just as WinForms opens its own.
+        for (int i = 0; i < 100 && XOpenDisplay(IntPtr.Zero) == IntPtr.Zero; i++) Thread.Sleep(100);
         Control? marshal = null;
         Exception? failed = null;
         using var ready = new ManualResetEventSlim();
