@@ -64,10 +64,10 @@ namespace SOLMEVIO.Tools.LicensingClient
             : !IsEmail(email) ? Task.FromResult((false, "Enter a valid email address."))
             : RequestAsync("activation", progress);
 
-        private async Task<(bool Ok, string Message)> RequestAsync(string request, Action<string>? progress)
+        private Task<(bool Ok, string Message)> RequestAsync(string request, Action<string>? progress)
         {
             progress?.Invoke("Contacting the SOLMEVIO licensing server...");
-            return (false, await Task.Run(() => LicenseServer.Refuse(request, Product)).ConfigureAwait(false));
+            return Task.FromResult((false, LicenseServer.Refuse(request, Product)));
         }
 
         private string Verify(string path)
