@@ -82,8 +82,9 @@ public sealed class MonitorEngineTests : IDisposable
     private DateTime _now = new(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
     private readonly List<Alert> _tray = [];
 
-    private MonitorEngine Engine(AppSettings settings) => new(new MonitorEnvironment
+    private MonitorEngine Engine(AppSettings settings, AlertDispatcher? dispatcher = null, Action<Alert>? tray = null) => new(new MonitorEnvironment
     {
+        Dispatcher = dispatcher,
         LoadSettings = () => settings,
         Runner = new CheckRunner(new FakeProbes()),
         Status = new StatusStore(Path.Combine(_root, "status.json")),
@@ -91,7 +92,7 @@ public sealed class MonitorEngineTests : IDisposable
         Secret = _ => "https://hooks.example/x",
         IsPaid = () => false,
         DeviceLimit = () => null,
-        Tray = _tray.Add,
+        Tray = tray ?? _tray.Add,
         Now = () => _now,
     });
 
@@ -109,6 +110,20 @@ public sealed class MonitorEngineTests : IDisposable
         Assert.Equal(["DOWN: down.lan - Ping"], _tray.Select(a => a.Title));
         Assert.All(engine.Snapshot.Checks, c => Assert.Equal(CheckStatus.Down, c.Status));
         Assert.Equal(2, new EventStore(Path.Combine(_root, "events.jsonl")).Load().Count);
+    }
+
+    [Fact]
+    public async Task Alerts_of_a_delivery_that_threw_are_sent_in_a_later_cycle()
+    {
+        var failing = true;
+        var engine = Engine(new AppSettings { Devices = [Device("down.lan", CheckKind.Ping)] },
+            new AlertDispatcher(null!, null!, new AlertHistory(Path.Combine(_root, "alerts-sent.json"))),
+            a => { if (failing) { failing = false; throw new IOException("The tray is not there yet."); } _tray.Add(a); });
+        await engine.RunCycleAsync(default);
+        Assert.Empty(_tray);
+        _now = _now.AddMinutes(1);
+        await engine.RunCycleAsync(default);
+        Assert.Equal(["DOWN: down.lan - Ping"], _tray.Select(a => a.Title));
     }
 
     public void Dispose()

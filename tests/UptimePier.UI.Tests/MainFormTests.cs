@@ -70,6 +70,36 @@ public sealed class MainFormTests : IDisposable
     });
 
     [Fact]
+    public Task Edit_and_remove_take_the_selected_device_after_another_window_saved() => Window(async form =>
+    {
+        var devices = Tab(form, "Devices");
+        // Another window puts a device first; the rows on screen are not drawn again before the click.
+        Button Selected(string button)
+        {
+            var saved = SettingsStore.Load();
+            saved.Devices.Insert(0, new Device { Name = "Other", Host = "localhost" });
+            SettingsStore.Save(saved);
+            F<ListView>(form, "_devices").Items.Cast<ListViewItem>().First(i => i.Text == "Local").Selected = true;
+            return Find<Button>(devices, button);
+        }
+        Assert.StartsWith("Remove Local ", await MessageBoxOf(Selected("Remove")));
+        string? editing = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (Form dialog in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "DeviceDialog").ToList())
+            {
+                editing ??= F<TextBox>(dialog, "_name").Text;
+                dialog.Close();
+            }
+        };
+        timer.Start();
+        Selected("Edit...").PerformClick();
+        await Until(() => editing is not null);
+        Assert.Equal("Local", editing);
+    });
+
+    [Fact]
     public Task Alerts_keep_secrets_out_of_settings_and_the_free_test_alert_goes_to_the_tray() => Window(async form =>
     {
         var alerts = Tab(form, "Alerts");

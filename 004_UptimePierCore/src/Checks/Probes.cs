@@ -368,10 +368,12 @@ public sealed partial class Probes : IProbes
             {
                 await p.WaitForExitAsync(cts.Token).ConfigureAwait(false);
             }
-            catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+            catch (OperationCanceledException)
             {
-                // The whole tree is killed, so no PowerShell child outlives the probe.
+                // The whole tree is killed, so no PowerShell child outlives the probe, also when the
+                // caller cancelled.
                 try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { /* already exited */ }
+                if (ct.IsCancellationRequested) throw;
                 throw new ProbeException("The disk query timed out.");
             }
 

@@ -24,7 +24,8 @@ public sealed class RelayCloudSink : ICloudSink
     public const long MaxOutboxBytes = 32L * 1024 * 1024;
 
     /// <summary>
-    /// The outbox rolls to a new segment once the open one passes this much.
+    /// Cap on the outbox file's own size: the one relay.db file, above
+    /// <see cref="MaxOutboxBytes"/> so the file has room past the queued total.
     /// </summary>
     private const long OutboxMaxFileBytes = 64L * 1024 * 1024;
 

@@ -22,6 +22,8 @@ public sealed class EventStore
     /// processes or instances.
     /// </summary>
     private readonly object _gate;
+    /// <summary>Whether the last Load read the file to its end; Purge rewrites the file only then.</summary>
+    private bool _loadComplete;
 
     public EventStore(string? path = null)
     {
@@ -53,6 +55,7 @@ public sealed class EventStore
         var all = new List<StatusEvent>();
         lock (_gate)
         {
+            _loadComplete = false;
             try
             {
                 if (!File.Exists(_path)) return all;
@@ -76,6 +79,7 @@ public sealed class EventStore
                         // A torn line from a concurrent writer; safe to skip.
                     }
                 }
+                _loadComplete = true;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
@@ -101,6 +105,8 @@ public sealed class EventStore
             // Calling Load here re-enters the same lock, which works because C# locks are
             // reentrant on the same thread.
             var all = Load(int.MaxValue);
+            // A read that stopped partway leaves the file as it is, so unread events are not lost.
+            if (!_loadComplete) return 0;
             var keep = all.Where(e => e.TimeUtc >= cutoff).OrderBy(e => e.TimeUtc).ToList();
             // When nothing is older than the cutoff, the file is not rewritten.
             if (keep.Count == all.Count) return 0;

@@ -432,6 +432,13 @@ public sealed class MonitorEngine
         catch (Exception ex)
         {
             Log.Error(ex, "Alerts.Delivery");
+            // A delivery that threw counts as a failed attempt for each of its alerts, so later
+            // cycles send them again instead of losing them.
+            foreach (var a in deliver)
+            {
+                var attempts = (_retry.TryGetValue(a.Key, out var p) ? p.Attempts : 0) + 1;
+                _retry[a.Key] = (a, attempts, now + RetryEvery);
+            }
         }
     }
 

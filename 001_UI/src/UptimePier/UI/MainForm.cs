@@ -428,10 +428,12 @@ internal sealed class MainForm : Form
     private void EditDevice()
     {
         Reload();
-        // Rows are added by RefreshAll in the same order as Devices, so the selected row index is
-        // the device index.
+        // Each row carries its device's Id from RefreshAll, and the device is found by it in the
+        // fresh read, as another window may have changed the list since the rows were drawn. A
+        // device that is gone is not edited.
         if (_devices.SelectedIndices.Count == 0) return;
-        var index = _devices.SelectedIndices[0];
+        var index = Effective.Devices.FindIndex(x => Equals(x.Id, _devices.SelectedItems[0].Tag));
+        if (index < 0) { RefreshAll(); return; }
         using var d = new DeviceDialog(Effective.Devices[index]);
         if (d.ShowDialog(this) != DialogResult.OK) return;
         Effective.Devices[index] = d.Result!;
@@ -443,7 +445,8 @@ internal sealed class MainForm : Form
     {
         Reload();
         if (_devices.SelectedIndices.Count == 0) return;
-        var index = _devices.SelectedIndices[0];
+        var index = Effective.Devices.FindIndex(x => Equals(x.Id, _devices.SelectedItems[0].Tag));
+        if (index < 0) { RefreshAll(); return; }
         // The name is read before the question so the user confirms the device that will be
         // removed.
         if (MessageBox.Show(this, $"Remove {Effective.Devices[index].DisplayName} and stop watching it?",
@@ -715,7 +718,7 @@ internal sealed class MainForm : Form
                 d.DisplayName, d.Host, d.Group,
                 string.Join(", ", d.Checks.Select(c => c.DisplayName)),
                 d.Enabled ? "yes" : "no",
-            }));
+            }) { Tag = d.Id });
         }
 
         // Only enabled devices count toward the plan limit. Demo mode is never limited.
