@@ -1,5 +1,5 @@
 // Stand-in for SOLMEVIO's relay service, the far end of the relay client library
-// (002_SOLMEVIOToolsRelayClient, wire format in its RelayClientCore.cs). It listens on 127.0.0.1
+// (SOLMEVIO.Tools.RelayClient, wire format in its RelayClientCore.cs). It listens on 127.0.0.1
 // only and works from its data folder, which a person reads and edits:
 //   tokens.txt   the licence tokens it accepts, one a line (read again on every request);
 //   received/    every uploaded message, one <id>.json each;
