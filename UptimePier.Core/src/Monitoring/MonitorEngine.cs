@@ -3,7 +3,6 @@ using UptimePier.Core.Alerts;
 using UptimePier.Core.Config;
 using UptimePier.Core.Licensing;
 using UptimePier.Core.Model;
-using UptimePier.Core.Monitoring;
 
 namespace UptimePier.Core.Monitoring;
 
@@ -19,7 +18,7 @@ public sealed class MonitorEngine
 {
     private static readonly TimeSpan RetryEvery = TimeSpan.FromMinutes(1);
 
-    private MonitorEnvironment cn;
+    private readonly MonitorEnvironment _env;
     private readonly Dictionary<string, CheckState> _states = [];
     private readonly object _gate = new();
 
@@ -33,12 +32,12 @@ public sealed class MonitorEngine
     // Alerts that could not be delivered, and when the next attempt may be made. A transition
     // is remembered per check, so without this a delivery problem would never be retried:
     // the next cycle compares equal states and produces nothing.
-    private readonly Dictionary<string, (Alert a, int Attempts, DateTime Next)> _retry = [];
+    private readonly Dictionary<string, (Alert Alert, int Attempts, DateTime Next)> _retry = [];
     private const int MaxDeliveryAttempts = 5;
 
     public MonitorEngine(MonitorEnvironment env)
     {
-        cn = env;
+        _env = env;
     }
 
     public MonitorStatus Snapshot { get; private set; } = new();
@@ -48,7 +47,7 @@ public sealed class MonitorEngine
     /// <summary>Loads states the service saved earlier, so a restart does not forget them.</summary>
     public void Restore()
     {
-        var previous = cn.Status.Load();
+        var previous = _env.Status.Load();
         if (previous == null)
         {
             return;
@@ -65,7 +64,7 @@ public sealed class MonitorEngine
     /// <summary>Runs one cycle.</summary>
     public async Task RunCycleAsync(CancellationToken ct)
     {
-        var now = cn.Now();
+        var now = _env.Now();
         if (_started == default)
         {
             _started = now;
@@ -73,7 +72,7 @@ public sealed class MonitorEngine
         var problems = new List<string>();
 
         AppSettings settings;
-        var loaded = cn.TryLoadSettings == null ? cn.LoadSettings() : cn.TryLoadSettings();
+        var loaded = _env.TryLoadSettings == null ? _env.LoadSettings() : _env.TryLoadSettings();
         if (loaded == null)
         {
             Log.Warning("settings.json could not be read; this cycle uses the previous settings");
@@ -91,7 +90,7 @@ public sealed class MonitorEngine
         _lastSettings = settings;
 
         // Limited, not refused: devices up to the allowance carry on and the rest are reported.
-        var devices = ActiveDevices(settings, cn.DeviceLimit(), problems);
+        var devices = ActiveDevices(settings, _env.DeviceLimit(), problems);
 
         var wanted = new Dictionary<string, (Device d, CheckDef c)>();
         foreach (var device in devices)
@@ -133,7 +132,7 @@ public sealed class MonitorEngine
             due = wanted.Values.Where(w => StateMachine.IsDue(_states[w.c.Id], w.c, now)).ToList();
         }
 
-        var alerts = new List<(Alert a, bool useful)>();
+        var alerts = new List<Alert>();
         // The parallelism is kept between 1 and 200; a zero or negative setting still runs checks
         // one at a time instead of waiting forever.
         using var gate = new SemaphoreSlim(Math.Clamp(settings.MaxParallel, 1, 200));
@@ -143,7 +142,7 @@ public sealed class MonitorEngine
             await gate.WaitAsync(ct).ConfigureAwait(false);
             try
             {
-                var result = await cn.Runner.RunAsync(w.d, w.c, now, ct).ConfigureAwait(false);
+                var result = await _env.Runner.RunAsync(w.d, w.c, now, ct).ConfigureAwait(false);
 
                 Transition t;
                 CheckState copy;
@@ -162,7 +161,7 @@ public sealed class MonitorEngine
                     // alerting or reporting for the cycle.
                     try
                     {
-                        cn.Events.Append(new StatusEvent
+                        _env.Events.Append(new StatusEvent
                         {
                             TimeUtc = now,
                             DeviceId = w.d.Id,
@@ -214,7 +213,7 @@ public sealed class MonitorEngine
                         }
                         lock (alerts)
                         {
-                            alerts.Add((alert, true));
+                            alerts.Add(alert);
                         }
                     }
                 }
@@ -234,7 +233,7 @@ public sealed class MonitorEngine
             problems.Add($"{d.DisplayName} has no checks, so nothing is being watched there.");
         }
 
-        await DeliverAsync(alerts.Select(a => a.a).ToList(), settings, now, ct).ConfigureAwait(false);
+        await DeliverAsync(alerts, settings, now, ct).ConfigureAwait(false);
 
         foreach (var p in _deliveryProblems)
         {
@@ -262,7 +261,7 @@ public sealed class MonitorEngine
             {
                 HeartbeatUtc = now,
                 StartedUtc = _started,
-                Version = cn.Version,
+                Version = _env.Version,
                 Cycles = _cycles,
                 Problems = problems,
                 // Copies, so the cycle writing the next state cannot change what is being saved.
@@ -275,7 +274,7 @@ public sealed class MonitorEngine
 
         try
         {
-            cn.Status.Save(status);
+            _env.Status.Save(status);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -289,7 +288,7 @@ public sealed class MonitorEngine
             _lastPurge = now;
             try
             {
-                cn.Events.Purge(settings.KeepEventDays, now);
+                _env.Events.Purge(settings.KeepEventDays, now);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
@@ -304,7 +303,7 @@ public sealed class MonitorEngine
         {
             // The tick is passed as whole seconds of at least 1; a tick of 0.4 seconds is reported
             // as 1.
-            cn.Cloud?.Report(settings.Cloud, cn.CloudAllowed(), status, now,
+            _env.Cloud?.Report(settings.Cloud, _env.CloudAllowed(), status, now,
                 (int)Math.Max(1, _tickSeconds), settings.Devices);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
@@ -348,11 +347,11 @@ public sealed class MonitorEngine
 
     private async Task DeliverAsync(List<Alert> alerts, AppSettings settings, DateTime now, CancellationToken ct)
     {
-        if (cn.Dispatcher == null)
+        if (_env.Dispatcher == null)
         {
             foreach (var a in alerts)
             {
-                cn.Tray?.Invoke(a);
+                _env.Tray?.Invoke(a);
             }
             return;
         }
@@ -376,11 +375,11 @@ public sealed class MonitorEngine
         {
             if (pending.Attempts < MaxDeliveryAttempts && now >= pending.Next && deliver.All(x => x.Key != key))
             {
-                deliver.Add(pending.a);
+                deliver.Add(pending.Alert);
             }
         }
         // A message older than two days no longer matters.
-        foreach (var key in _retry.Where(kv => now - kv.Value.a.TimeUtc > TimeSpan.FromDays(2))
+        foreach (var key in _retry.Where(kv => now - kv.Value.Alert.TimeUtc > TimeSpan.FromDays(2))
                      .Select(kv => kv.Key).ToList())
         {
             _retry.Remove(key);
@@ -392,8 +391,8 @@ public sealed class MonitorEngine
 
         try
         {
-            var delivery = await cn.Dispatcher.DeliverAsync(deliver, settings.Alerts,
-                cn.IsPaid(), cn.Secret, cn.Tray, now, ct).ConfigureAwait(false);
+            var delivery = await _env.Dispatcher.DeliverAsync(deliver, settings.Alerts,
+                _env.IsPaid(), _env.Secret, _env.Tray, now, ct).ConfigureAwait(false);
             foreach (var a in deliver)
             {
                 var results = delivery.Where(r => r.AlertKey == a.Key).ToList();
@@ -445,11 +444,11 @@ public sealed class MonitorEngine
     private async Task CallHeartbeatAsync(DateTime now, CancellationToken ct)
     {
         // The heartbeat is called at most once every 30 seconds, however short the tick is.
-        if (cn.Ping == null || (now - _lastHeartbeatCall) < TimeSpan.FromSeconds(30))
+        if (_env.Ping == null || (now - _lastHeartbeatCall) < TimeSpan.FromSeconds(30))
         {
             return;
         }
-        var url = cn.Secret("heartbeat:url");
+        var url = _env.Secret(AlertSettings.HeartbeatKey);
         if (!AlertDispatcher.IsAcceptableWebhookUrl(url))
         {
             return;
@@ -460,7 +459,7 @@ public sealed class MonitorEngine
         _lastHeartbeatCall = now;
         try
         {
-            if (!await cn.Ping(url!.Trim(), ct).ConfigureAwait(false))
+            if (!await _env.Ping(url!.Trim(), ct).ConfigureAwait(false))
             {
                 Log.Warning("The heartbeat address did not answer with success");
             }
