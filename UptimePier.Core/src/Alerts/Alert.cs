@@ -49,20 +49,20 @@ public static class AlertEngine
         // The since-ticks make the key of a down or warning episode; two alerts of one episode
         // share the same SinceUtc, so the history treats them as one.
         var what = s.DeviceName + " - " + s.CheckName;
-        var token = s.SinceUtc.Ticks;
+        var sinceTicks = s.SinceUtc.Ticks;
         switch (t.Kind)
         {
             case TransitionKind.WentDown:
                 if (!settings.RuleDown) return null;
                 return new Alert { Rule = AlertRule.Down, Severity = s.Severity, TimeUtc = nowUtc,
-                    Device = s.DeviceName, Key = $"down:{s.CheckId}:{token}",
+                    Device = s.DeviceName, Key = $"down:{s.CheckId}:{sinceTicks}",
                     Title = "DOWN: " + what, Body = s.Message };
             case TransitionKind.WentWarning:
                 if (!settings.RuleWarning) return null;
                 // A warning is sent one step below its check's severity and never below Low, so
                 // High becomes Medium and Low or Info both become Low.
                 return new Alert { Rule = AlertRule.Warning, Severity = s.Severity > Severity.Low ? s.Severity - 1 : Severity.Low, TimeUtc = nowUtc,
-                    Device = s.DeviceName, Key = $"warn:{s.CheckId}:{token}",
+                    Device = s.DeviceName, Key = $"warn:{s.CheckId}:{sinceTicks}",
                     Title = "WARNING: " + what, Body = s.Message };
             case TransitionKind.Recovered:
                 if (!settings.RuleRecovered) return null;

@@ -55,9 +55,9 @@ public sealed class AlertDispatcher
                     sent.Add(new DeliveryResult(AlertChannel.Tray, a.Key, true, ""));
                 }
                 if (s.Teams && EditionPolicy.CanDeliver(AlertChannel.Teams, paid))
-                    sent.Add(await Webhook(AlertChannel.Teams, "webhook:teams", WebhookPayloads.Teams(a), a, secret, ct));
+                    sent.Add(await Webhook(AlertChannel.Teams, AlertSettings.TeamsKey, WebhookPayloads.Teams(a), a, secret, ct));
                 if (s.Slack && EditionPolicy.CanDeliver(AlertChannel.Slack, paid))
-                    sent.Add(await Webhook(AlertChannel.Slack, "webhook:slack", WebhookPayloads.Slack(a), a, secret, ct));
+                    sent.Add(await Webhook(AlertChannel.Slack, AlertSettings.SlackKey, WebhookPayloads.Slack(a), a, secret, ct));
                 if (s.Email && EditionPolicy.CanDeliver(AlertChannel.Email, paid))
                     sent.Add(await Email(s, a, secret, ct));
                 // An empty result means no channel was switched on; the alert is then still
@@ -103,7 +103,7 @@ public sealed class AlertDispatcher
         try
         {
             // The password can be null; the settings carry everything else the mail needs.
-            await _mail.SendAsync(s.Smtp, secret("smtp:password"), WebhookPayloads.EmailSubject(a),
+            await _mail.SendAsync(s.Smtp, secret(AlertSettings.SmtpPasswordKey), WebhookPayloads.EmailSubject(a),
                 WebhookPayloads.EmailBody(a), ct).ConfigureAwait(false);
             return new DeliveryResult(AlertChannel.Email, a.Key, true, "");
         }

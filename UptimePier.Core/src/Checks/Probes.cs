@@ -273,8 +273,7 @@ public sealed partial class Probes : IProbes
                 // The local machine is addressed as "." rather than by its name.
                 using var ctl = new ServiceController(serviceName.Trim(),
                     IsLocal(host) ? "." : host.Trim());
-                ServiceControllerStatus status = ctl.Status;
-                return status.ToString();
+                return ctl.Status.ToString();
             }
             catch (InvalidOperationException ex)
             {

@@ -33,15 +33,15 @@ public sealed class CloudReporter
             var beatDue = nowUtc - _lastHeartbeatUtc >= TimeSpan.FromSeconds(HeartbeatSeconds);
             if (beatDue)
             {
-                Send("UptimePier.Cloud.Heartbeat", CloudPayload.Heartbeat(c, s, nowUtc, HeartbeatSeconds), null);
+                Send(CloudMessageTypes.Heartbeat, CloudPayload.Heartbeat(c, s, nowUtc, HeartbeatSeconds), null);
                 _lastHeartbeatUtc = nowUtc;
             }
             var hash = CloudPayload.StateHash(c, s);
             var changed = hash != _lastHash && beatDue; // a change goes out with the next heartbeat
             // The period is held to 1..60 minutes; 0 or a negative setting means every minute.
-            if (changed || nowUtc - _lastSnapshotUtc >= TimeSpan.FromMinutes(Math.Clamp(c.FullSnapshotEveryMinutes, 1, HeartbeatSeconds)))
+            if (changed || nowUtc - _lastSnapshotUtc >= TimeSpan.FromMinutes(Math.Clamp(c.FullSnapshotEveryMinutes, 1, 60)))
             {
-                Send("UptimePier.Cloud.Snapshot", CloudPayload.Snapshot(c, s, nowUtc, intervalSeconds, devices), null);
+                Send(CloudMessageTypes.Snapshot, CloudPayload.Snapshot(c, s, nowUtc, intervalSeconds, devices), null);
                 // The hash is remembered only when a snapshot went out, so a change that was not
                 // sent is sent with a later heartbeat.
                 _lastHash = hash;

@@ -11,10 +11,10 @@ public static class Paths
     {
         get
         {
-            var o = Environment.GetEnvironmentVariable("UPTIMEPIER_DATA");
+            var dataDir = Environment.GetEnvironmentVariable("UPTIMEPIER_DATA");
             // An empty variable counts as unset and falls back to the shared machine folder.
-            return !string.IsNullOrEmpty(o)
-                ? o
+            return !string.IsNullOrEmpty(dataDir)
+                ? dataDir
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SOLMEVIO", "UptimePier");
         }
     }

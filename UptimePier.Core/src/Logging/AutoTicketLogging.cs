@@ -23,8 +23,8 @@ public static class AutoTicketLogging
     /// Disposing it disposes <paramref name="logger"/> too and waits briefly for reports still on their way.</summary>
     public static Logger AddAutoTicket(ILogger logger, string appName, string appVersion)
     {
-        var o = Environment.GetEnvironmentVariable("UPTIMEPIER_AUTOTICKET_URL");
-        return AddAutoTicket(logger, appName, appVersion, new Uri(string.IsNullOrEmpty(o) ? DefaultServiceUrl : o));
+        var url = Environment.GetEnvironmentVariable("UPTIMEPIER_AUTOTICKET_URL");
+        return AddAutoTicket(logger, appName, appVersion, new Uri(string.IsNullOrEmpty(url) ? DefaultServiceUrl : url));
     }
 
     internal static Logger AddAutoTicket(ILogger logger, string appName, string appVersion, Uri service) =>
