@@ -19,7 +19,7 @@ sealed partial class CheckDialog
         ClientSize = new Size(480, 560);
 
         _kind.Items.AddRange(Enum.GetNames(typeof(CheckKind)));
-        // Info is not offered; Load_ shows a stored severity below Low as Low.
+        // Info is not offered; LoadFields shows a stored severity below Low as Low.
         foreach (Severity s in Enum.GetValues(typeof(Severity)))
             if (s >= Severity.Low) _severity.Items.Add(s.ToString());
 
@@ -59,9 +59,9 @@ sealed partial class CheckDialog
         AcceptButton = ok;
         CancelButton = cancel;
 
-        Load_();
-        // Hooked after Load_, so the port default in Enable sees the stored port and not the
-        // empty box that Load_ has not filled yet.
+        LoadFields();
+        // Hooked after LoadFields, so the port default in Enable sees the stored port and not the
+        // empty box that LoadFields has not filled yet.
         Enable();
         _kind.SelectedIndexChanged += (_, _) => Enable();
     }

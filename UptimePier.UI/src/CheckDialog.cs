@@ -27,7 +27,7 @@ sealed partial class CheckDialog : Form
 
     public CheckDef Result { get; }
 
-    void Load_()
+    void LoadFields()
     {
         CheckDef d = Result;
         _kind.SelectedItem = d.Kind.ToString();

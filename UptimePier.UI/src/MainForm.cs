@@ -27,7 +27,7 @@ namespace UptimePier.UI;
 internal sealed class MainForm : Form
 {
     private const string AppName = "UptimePier";
-    private const string AppKey = "UptimePier";
+    private const string ServiceName = "UptimePier";
 
     // The settings the app was launched with.
     private static readonly AppSettings? InitialSettings = SettingsStore.TryLoad();
@@ -63,7 +63,7 @@ internal sealed class MainForm : Form
 
     private AppSettings Effective => _demo ? _demoSettings : _settings;
 
-    private void _demoBtnUpdate() => SetStatus("Demo mode: a pretend network, nothing is probed. Use 'Monitor in this window' to watch it.");
+    private void ShowDemoStatus() => SetStatus("Demo mode: a pretend network, nothing is probed. Use 'Monitor in this window' to watch it.");
 
     // Monitoring started from this window: a loop, a dashboard and the host's notifier.
     // Null while the service owns monitoring.
@@ -85,7 +85,7 @@ internal sealed class MainForm : Form
     private readonly ListView _history = Grid(("Time", 140), ("Device", 190), ("Check", 170),
         ("Change", 160), ("Message", 360));
 
-    private readonly CheckBox _tray_ = new() { Text = "Tray notice in this window (free edition)", AutoSize = true };
+    private readonly CheckBox _trayAlert = new() { Text = "Tray notice in this window (free edition)", AutoSize = true };
     private readonly CheckBox _teams = new() { Text = "Microsoft Teams (workflow webhook)", AutoSize = true };
     private readonly TextBox _teamsUrl = new() { Width = 420, UseSystemPasswordChar = true, PlaceholderText = "https://... (saved encrypted; leave empty to keep)" };
     private readonly CheckBox _slack = new() { Text = "Slack (incoming webhook)", AutoSize = true };
@@ -153,7 +153,7 @@ internal sealed class MainForm : Form
             if (Environment.GetCommandLineArgs().Skip(1).Any(d => d.Equals("--demo", StringComparison.OrdinalIgnoreCase)))
             {
                 _demo = true;
-                _demoBtnUpdate();
+                ShowDemoStatus();
             }
             RefreshAll();
             // The update check runs before license revalidation. A slow or failed license call
@@ -216,7 +216,7 @@ internal sealed class MainForm : Form
         {
             // ServiceController throws InvalidOperationException when no service of that name
             // exists, so "not installed" reads as "not running".
-            using var controller = new System.ServiceProcess.ServiceController(AppKey);
+            using var controller = new System.ServiceProcess.ServiceController(ServiceName);
             return controller.Status == System.ServiceProcess.ServiceControllerStatus.Running;
         }
         catch (InvalidOperationException) { return false; }
@@ -226,7 +226,7 @@ internal sealed class MainForm : Form
     {
         try
         {
-            using var controller = new System.ServiceProcess.ServiceController(AppKey);
+            using var controller = new System.ServiceProcess.ServiceController(ServiceName);
             // Reading Status makes the controller look the service up. That read is what throws
             // when the service is absent; the value itself is not needed.
             _ = controller.Status;
@@ -393,7 +393,7 @@ internal sealed class MainForm : Form
     private void Reload()
     {
         // A pretend network is edited in memory only and never reloaded.
-        if (_demo) return;   // a pretend network is edited in memory, like before settings.json existed
+        if (_demo) return;
         var loaded = SettingsStore.TryLoad();
         // A failed read keeps the last good settings on screen but blocks saving until a read
         // succeeds.
@@ -499,7 +499,7 @@ internal sealed class MainForm : Form
         var tab = new TabPage("Alerts") { AutoScroll = true };
         var panel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(10), WrapContents = false };
         panel.Controls.Add(new Label { AutoSize = true, Text = "Where alerts go. Teams, Slack and email need the free trial or a license; webhook addresses and the mail password are saved encrypted on this computer." });
-        panel.Controls.Add(_tray_);
+        panel.Controls.Add(_trayAlert);
         panel.Controls.Add(_teams);
         panel.Controls.Add(_teamsUrl);
         panel.Controls.Add(_slack);
@@ -522,7 +522,7 @@ internal sealed class MainForm : Form
     private void LoadAlerts()
     {
         var a = _settings.Alerts;
-        _tray_.Checked = a.Tray;
+        _trayAlert.Checked = a.Tray;
         _teams.Checked = a.Teams;
         _slack.Checked = a.Slack;
         _email.Checked = a.Email;
@@ -548,7 +548,7 @@ internal sealed class MainForm : Form
         // not onto an older copy.
         if (_demo) { SetStatus("Demo mode does not save settings."); return; }
         var a = _settings.Alerts;
-        a.Tray = _tray_.Checked;
+        a.Tray = _trayAlert.Checked;
         a.Teams = _teams.Checked;
         a.Slack = _slack.Checked;
         a.Email = _email.Checked;
@@ -565,7 +565,7 @@ internal sealed class MainForm : Form
 
         // An empty box keeps the secret already stored. A filled box must hold an https address
         // before it replaces the stored one.
-        foreach (var (box, name, label) in new[] { (_teamsUrl, "webhook:teams", "Teams"), (_slackUrl, "webhook:slack", "Slack"), (_heartbeat, "heartbeat:url", "dead-man") })
+        foreach (var (box, name, label) in new[] { (_teamsUrl, AlertSettings.TeamsKey, "Teams"), (_slackUrl, AlertSettings.SlackKey, "Slack"), (_heartbeat, AlertSettings.HeartbeatKey, "dead-man") })
         {
             var raw = box.Text.Trim();
             if (raw.Length == 0) continue;
@@ -582,7 +582,7 @@ internal sealed class MainForm : Form
         // The mail password follows the same rule: empty keeps the stored one.
         if (_smtpPass.Text.Length > 0)
         {
-            CredentialStore.Set("smtp:password", _smtpPass.Text);
+            CredentialStore.Set(AlertSettings.SmtpPasswordKey, _smtpPass.Text);
             _smtpPass.Clear();
         }
         // Secrets go to the credential store, not settings.json, so they are kept even when
@@ -672,7 +672,7 @@ internal sealed class MainForm : Form
         _licensePanel = new LicensePanel(new AppLicenseCoreAdapter(AppLicense.Core, new LicenseScreenOptions
         {
             MachineNote = "A license covers one site (up to 250, 1,000 or 5,000 devices depending on the plan, unlimited checks) and the computer that runs UptimePier. It is bound to the first computer that activates it.",
-            Disclosure = "What UptimePier sends off this computer: to the SOLMEVIO licensing server, when you start a trial, activate a key, or about every 12 hours to confirm the license is still valid: the license key, your email address (trial and activation), a hashed machine id, the product name and version. When UptimePier itself fails, the error (its message and where in the program it happened, with passwords, e-mail addresses and the Windows user name in file paths masked; the error text can still name a device UptimePier was checking) is sent to SOLMEVIO's AutoTicket service (autoticket.example) so the bug gets fixed; this is always on and cannot be switched off. The update check asks SOLMEVIO's Ratchet service whether a newer version exists (the version number only); an administrator's DisableUpdateChecks policy turns that off. Nothing else leaves this computer: UptimePier probes only the devices you list, and your device list, results, history and saved secrets stay on this computer (secrets are encrypted for this computer, so any local administrator can read them). Alerts go only to the Teams, Slack or mail server you set up yourself, and to the optional dead-man address you enter.",
+            Disclosure = AppInfo.Disclosure,
         })) { Dock = DockStyle.Fill };
         _licensePanel.LicenseChanged += (_, _) => RefreshAll();
         tab.Controls.Add(_licensePanel);
@@ -689,7 +689,7 @@ internal sealed class MainForm : Form
             Text =
                 $"UptimePier {AppInfo.Version}\r\n\r\n" +
                 "UptimePier watches your servers, network devices and websites from one Windows computer: ping, ports, web pages, certificates, Windows services, disk space and SNMP. It alerts you when something fails and again when it recovers, and keeps a history and a web dashboard. A flat price covers every check; nothing is counted per sensor.\r\n\r\n" +
-                "What UptimePier sends off this computer: to the SOLMEVIO licensing server, when you start a trial, activate a key, or about every 12 hours to confirm the license is still valid: the license key, your email address (trial and activation), a hashed machine id, the product name and version. When UptimePier itself fails, the error (its message and where in the program it happened, with passwords, e-mail addresses and the Windows user name in file paths masked; the error text can still name a device UptimePier was checking) is sent to SOLMEVIO's AutoTicket service (autoticket.example) so the bug gets fixed; this is always on and cannot be switched off. The update check asks SOLMEVIO's Ratchet service whether a newer version exists (the version number only); an administrator's DisableUpdateChecks policy turns that off. Nothing else leaves this computer: UptimePier probes only the devices you list, and your device list, results, history and saved secrets stay on this computer (secrets are encrypted for this computer, so any local administrator can read them). Alerts go only to the Teams, Slack or mail server you set up yourself, and to the optional dead-man address you enter.\r\n\r\n" +
+                AppInfo.Disclosure + "\r\n\r\n" +
                 "Privacy: https://www.vendor.example/privacy\r\n" +
                 "Support: https://helpdesk.example/d/vendor\r\n\r\n" +
                 "(c) Example Vendor, LLC",
@@ -739,26 +739,26 @@ internal sealed class MainForm : Form
         {
             // The host's own store: the one this window's cycle writes. demo-status.json
             // holds only what this window's cycle wrote, never the installed service's.
-            var status = _hostCts is not null ? _statusStore!
+            var statusStore = _hostCts is not null ? _statusStore!
                 : _demo ? new StatusStore(Path.Combine(Paths.Root, "demo-status.json"))
                 : new StatusStore();
             var eventsStore = _hostCts is not null ? _eventStore!
                 : _demo ? new EventStore(Path.Combine(Paths.Root, "demo-events.jsonl"))
                 : new EventStore();
-            var status_ = status.Load();
+            var status = statusStore.Load();
             var now = DateTime.UtcNow;
             // With no status file at all, monitoring counts as stopped.
-            var stale = StatusStore.IsStale(status_, now, Effective.StaleAfterMinutes);
+            var stale = StatusStore.IsStale(status, now, Effective.StaleAfterMinutes);
             var service = ServiceRunning();
 
             // The install button shows only while no service exists under this name.
             _serviceBtn.Visible = !_demo && !ServiceInstalled();
             var problems = new List<string>();
             if (stale)
-                problems.Add(status_ is null
+                problems.Add(status is null
                     ? "MONITORING IS NOT RUNNING. Nothing is being checked and no alert will be sent. Install the Windows service or press 'Monitor in this window'."
-                    : $"MONITORING HAS STOPPED (last heartbeat {DashboardHtml.Ago(now - status_.HeartbeatUtc)} ago). Nothing is being checked and no alert will be sent.");
-            problems.AddRange(status_?.Problems ?? []);
+                    : $"MONITORING HAS STOPPED (last heartbeat {DashboardHtml.Ago(now - status.HeartbeatUtc)} ago). Nothing is being checked and no alert will be sent.");
+            problems.AddRange(status?.Problems ?? []);
             _banner.Text = string.Join("  |  ", problems);
             // Red marks monitoring that has stopped. Orange marks problems reported by a running
             // cycle.
@@ -767,7 +767,7 @@ internal sealed class MainForm : Form
             // once the service is running and every device is up.
             _banner.Height = problems.Count == 0 ? 0 : 34;
 
-            var states = status_?.Checks ?? [];
+            var states = status?.Checks ?? [];
             var events = eventsStore.Load(500);
 
             _checks.BeginUpdate();
