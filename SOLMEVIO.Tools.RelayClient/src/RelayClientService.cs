@@ -46,7 +46,7 @@ public static class RelayClientServiceCollectionExtensions
         var alreadyRegistered = services.Any(d => d.ServiceType == typeof(RelayClient));
         // A separate marker is used instead of checking for RelayClient, so the hosted service is
         // also added once if RelayClient was registered some other way first.
-        var alreadyHostedEvenIfNot = services.Any(d => d.ServiceType == typeof(OurRegistrationMarker));
+        var alreadyHosted = services.Any(d => d.ServiceType == typeof(OurRegistrationMarker));
         if (alreadyRegistered)
         {
             // The marker is resolved when the client is built, and the client is then told that a
@@ -75,7 +75,7 @@ public static class RelayClientServiceCollectionExtensions
         // instances.
         services.TryAddSingleton<IRelayPublisher>(sp => sp.GetRequiredService<RelayClient>());
         services.TryAddSingleton<IRelayStatusSource>(sp => sp.GetRequiredService<RelayClient>());
-        if (!alreadyHostedEvenIfNot)
+        if (!alreadyHosted)
         {
             // Registered once, so only one hosted service runs the pipeline.
             services.AddSingleton(new OurRegistrationMarker());

@@ -46,7 +46,7 @@ public static class CliApp
         public DateTime Now => FixedNow ?? DateTime.UtcNow;
         public string SettingsPath(bool demo) => Path.Combine(Root, demo ? "demo-settings.json" : "settings.json");
         public string CredentialPath => Path.Combine(Root, "credentials.dat");
-        public string Sub(bool demo, string file) => Path.Combine(Root, demo ? "demo-" + file : file);
+        public string DataFile(bool demo, string file) => Path.Combine(Root, demo ? "demo-" + file : file);
         public bool Paid => PaidOverride ?? AppLicense.IsPaidEdition;
         /// <summary>
         /// With no override, the limit comes from the current plan. An override of true means no
@@ -413,7 +413,7 @@ public static class CliApp
         // An explicit --stale-minutes wins over the setting. Here the settings are read with the
         // lenient Load, because status only reads them.
         int stale = int.TryParse(Option(args, "--stale-minutes"), out int n) ? n : SettingsStore.Load(c.SettingsPath(false)).StaleAfterMinutes;
-        var status = new StatusStore(c.Sub(false, "status.json")).Load();
+        var status = new StatusStore(c.DataFile(false, "status.json")).Load();
         // "Never written a status" must read as the monitor having never run, not as a status of ten
         // years ago.
         if (StatusStore.IsStale(status, c.Now, stale))
@@ -444,7 +444,7 @@ public static class CliApp
     private static int Events(string[] args, Ctx c)
     {
         int last = int.TryParse(Option(args, "--last"), out int n) ? Math.Clamp(n, 1, 1000) : 20;
-        var events = new EventStore(c.Sub(false, "events.jsonl")).Load(last);
+        var events = new EventStore(c.DataFile(false, "events.jsonl")).Load(last);
         foreach (var e in events)
         {
             c.Out.WriteLine($"{e.TimeUtc:yyyy-MM-dd HH:mm}  {e.DeviceName} - {e.CheckName}: {DashboardHtml.Label(e.From)} to {DashboardHtml.Label(e.To)}  {e.Message}");
@@ -475,8 +475,7 @@ public static class CliApp
         string settingsPath = c.SettingsPath(demo);
         Func<AppSettings> loadSettings = demo ? DemoData.Settings : () => SettingsStore.Load(settingsPath);
         Func<AppSettings?> tryLoadSettings = demo ? DemoData.Settings : () => SettingsStore.TryLoad(settingsPath);
-        string version = AutoTicketLogging.CurrentVersion();
-        MonitorEnvironment env = MonitorHost.Create(version, c.Root, c.ProbesOverride ?? (demo ? new DemoProbes() : null), alert => { c.Out.WriteLine("ALERT " + alert.Title); }, null);
+        MonitorEnvironment env = MonitorHost.Create(AutoTicketLogging.CurrentVersion(), c.Root, c.ProbesOverride ?? (demo ? new DemoProbes() : null), alert => { c.Out.WriteLine("ALERT " + alert.Title); }, null);
         // The engine gets its own environment so that a demo can swap in demo settings,
         // demo-prefixed stores, and no alert dispatcher or cloud ping. Runner, Secret and Tray are
         // still taken from the host-built environment.
@@ -485,8 +484,8 @@ public static class CliApp
             LoadSettings = loadSettings,
             TryLoadSettings = tryLoadSettings,
             Runner = env.Runner,
-            Status = new StatusStore(c.Sub(demo, "status.json")),
-            Events = new EventStore(c.Sub(demo, "events.jsonl")),
+            Status = new StatusStore(c.DataFile(demo, "status.json")),
+            Events = new EventStore(c.DataFile(demo, "events.jsonl")),
             Dispatcher = demo ? null : env.Dispatcher,
             Secret = env.Secret,
             IsPaid = () => c.Paid,
@@ -533,7 +532,7 @@ public static class CliApp
                 string name = (args.SkipWhile(a => a != "--name").Skip(1).FirstOrDefault() ?? "").Trim();
                 if (name.Length == 0) throw new ArgumentException("cloud on needs --name \"<site name>\": it is the name in the alert if this site stops reporting.");
                 settings.Cloud.Enabled = true;
-                settings.Cloud.SiteName = name.Length > 120 ? name[..120] : name;
+                settings.Cloud.SiteName = name.Length > CloudPayload.MaxNameLength ? name[..CloudPayload.MaxNameLength] : name;
                 // The site id is made only once and kept through "off", so turning cloud reporting
                 // back on continues the same site.
                 if (settings.Cloud.SiteId.Length == 0) settings.Cloud.SiteId = CloudSettings.NewSiteId();

@@ -22,7 +22,7 @@ public sealed class MonitorService : ServiceBase
     private LazyRelayCloudSink? _cloud;
     public MonitorService()
     {
-        ServiceName = "UptimePier";
+        ServiceName = CliApp.ServiceName;
         CanStop = true;
     }
     protected override void OnStart(string[] args)
