@@ -404,11 +404,7 @@ public sealed class MonitorEngine
                 }
                 else
                 {
-                    // Attempts count up from the stored entry; after five failures the entry stays
-                    // but is never sent again. Example: failures at 10:00 and 10:01 give Attempts
-                    // 2 and Next 10:02.
-                    var attempts = (_retry.TryGetValue(a.Key, out var p) ? p.Attempts : 0) + 1;
-                    _retry[a.Key] = (a, attempts, now + RetryEvery);
+                    CountFailedAttempt(a, now);
                 }
             }
             var failed = delivery.Where(r => !r.Ok).Select(r => r.Channel).Distinct().ToList();
@@ -435,10 +431,18 @@ public sealed class MonitorEngine
             // cycles send them again instead of losing them.
             foreach (var a in deliver)
             {
-                var attempts = (_retry.TryGetValue(a.Key, out var p) ? p.Attempts : 0) + 1;
-                _retry[a.Key] = (a, attempts, now + RetryEvery);
+                CountFailedAttempt(a, now);
             }
         }
+    }
+
+    private void CountFailedAttempt(Alert a, DateTime now)
+    {
+        // Attempts count up from the stored entry; after five failures the entry stays
+        // but is never sent again. Example: failures at 10:00 and 10:01 give Attempts
+        // 2 and Next 10:02.
+        var attempts = (_retry.TryGetValue(a.Key, out var p) ? p.Attempts : 0) + 1;
+        _retry[a.Key] = (a, attempts, now + RetryEvery);
     }
 
     private async Task CallHeartbeatAsync(DateTime now, CancellationToken ct)
